@@ -10,6 +10,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 internal class AlriVexLauncher
 {
@@ -58,8 +59,13 @@ internal class AlriVexLauncher
         try
         {
             byte[] exe = Resource("Bridge.exe"), simconnect = Resource("SimConnect.dll");
-            // Gives a 33-character tag, so changing either binary yields a new folder.
-            string tag = Hash(exe).Substring(0, 20) + "-" + Hash(simconnect).Substring(0, 12);
+            // The config and licence texts count too, so a launcher that changes only them does
+            // not meet the files an older one placed.
+            string texts = Hash(Resource("Bridge.config"));
+            foreach (string name in Assembly.GetExecutingAssembly().GetManifestResourceNames())
+                if (name.StartsWith("License.")) texts += Hash(Resource(name));
+            // Gives a 46-character tag, so changing any bundled file yields a new folder.
+            string tag = Hash(exe).Substring(0, 20) + "-" + Hash(simconnect).Substring(0, 12) + "-" + Hash(Encoding.UTF8.GetBytes(texts)).Substring(0, 12);
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlriVexSim", "BridgeRuntime", tag);
             Directory.CreateDirectory(dir);
             Place(Path.Combine(dir, "PRIVOMEX-Bridge.exe"), exe);

@@ -5,9 +5,9 @@ set -u
 cd "$(dirname "$0")/.."
 dotnet build -c Release -nologo -v q src/AlriVexLauncher.csproj || exit 1
 out=stubs/Bridge/bin/Release/net48
-app=$(mktemp -d)
+app=$(mktemp -d) new=$(mktemp -d)
 export XDG_DATA_HOME=$(mktemp -d)
-trap 'rm -rf "$app" "$XDG_DATA_HOME"' EXIT
+trap 'rm -rf "$app" "$new" "$XDG_DATA_HOME"' EXIT
 cp src/bin/Release/net48/AlriVexLauncher.exe "$app"
 launch() { mono "$app/AlriVexLauncher.exe" "$@"; }
 
@@ -16,7 +16,7 @@ bundle_check()
     launch --bundle-check || return 1
     local dirs=("$XDG_DATA_HOME"/AlriVexSim/BridgeRuntime/*)
     rt=${dirs[0]}
-    [ ${#dirs[@]} = 1 ] && [[ $(basename "$rt") =~ ^[0-9A-F]{20}-[0-9A-F]{12}$ ]] &&
+    [ ${#dirs[@]} = 1 ] && [[ $(basename "$rt") =~ ^[0-9A-F]{20}-[0-9A-F]{12}-[0-9A-F]{12}$ ]] &&
     cmp "$out/PRIVOMEX-Bridge.exe" "$rt/PRIVOMEX-Bridge.exe" && cmp "$out/SimConnect.dll" "$rt/SimConnect.dll" &&
     cmp "$out/PRIVOMEX-Bridge.exe.config" "$rt/PRIVOMEX-Bridge.exe.config" &&
     cmp stubs/licenses/Bridge.txt "$rt/licenses/Bridge.txt" && cmp stubs/licenses/SimConnect.txt "$rt/licenses/SimConnect.txt" &&
@@ -35,11 +35,16 @@ no_argument()
     return 1
 }
 
-# Reuse of the folder, then a changed runtime file refused in both failure reports.
+# Reuse of the folder, a newer launcher with only a changed config in a folder of its own,
+# then a changed runtime file refused in both failure reports.
 runtime_rules()
 {
     launch --bundle-check && [ $(ls "$XDG_DATA_HOME/AlriVexSim/BridgeRuntime" | wc -l) = 1 ] &&
     [ -z "$(find "$rt" -name '*.tmp')" ] || return 1
+    cp "$out"/PRIVOMEX-Bridge.exe* "$out/SimConnect.dll" "$new" && echo '<!-- newer -->' >> "$new/PRIVOMEX-Bridge.exe.config" &&
+    dotnet build -c Release -nologo -v q --no-dependencies src/AlriVexLauncher.csproj -p:Bridge="$new/" \
+        -p:OutputPath="$new/bin/" -p:IntermediateOutputPath="$new/obj/" >/dev/null &&
+    mono "$new/bin/AlriVexLauncher.exe" --self-test && [ $(ls "$XDG_DATA_HOME/AlriVexSim/BridgeRuntime" | wc -l) = 2 ] || return 1
     echo changed >> "$rt/SimConnect.dll"
     cp "$rt/SimConnect.dll" "$app/changed"
     launch --self-test
