@@ -87,11 +87,11 @@ internal class AlriVexLauncher
                 return;
             }
             // Any other arguments start the bridge with no arguments.
-            string use = args.Length == 1 && args[0] == "--self-test" ? "--self-test" : "";
-            using (var p = Process.Start(new ProcessStartInfo(Path.Combine(dir, "PRIVOMEX-Bridge.exe"), use) { WorkingDirectory = dir, UseShellExecute = false }))
+            string arguments = args.Length == 1 && args[0] == "--self-test" ? "--self-test" : "";
+            using (var p = Process.Start(new ProcessStartInfo(Path.Combine(dir, "PRIVOMEX-Bridge.exe"), arguments) { WorkingDirectory = dir, UseShellExecute = false }))
             {
                 // A normal launch does not wait for the bridge to exit.
-                if (use != "")
+                if (arguments != "")
                 {
                     p.WaitForExit();
                     Environment.ExitCode = p.ExitCode;
