@@ -61,7 +61,8 @@ internal class AlriVexLauncher
             byte[] exe = Resource("Bridge.exe"), simconnect = Resource("SimConnect.dll");
             // The config and licence texts count too, so a launcher that changes only them does
             // not meet the files an older one placed.
-            string texts = Hash(Resource("Bridge.config"));
+            byte[] config = Resource("Bridge.config");
+            string texts = Hash(config);
             foreach (string name in Assembly.GetExecutingAssembly().GetManifestResourceNames())
                 if (name.StartsWith("License.")) texts += Hash(Resource(name));
             // Gives a 46-character tag, so changing any bundled file yields a new folder.
@@ -70,7 +71,7 @@ internal class AlriVexLauncher
             Directory.CreateDirectory(dir);
             Place(Path.Combine(dir, "PRIVOMEX-Bridge.exe"), exe);
             Place(Path.Combine(dir, "SimConnect.dll"), simconnect);
-            Place(Path.Combine(dir, "PRIVOMEX-Bridge.exe.config"), Resource("Bridge.config"));
+            Place(Path.Combine(dir, "PRIVOMEX-Bridge.exe.config"), config);
             Directory.CreateDirectory(Path.Combine(dir, "licenses"));
             foreach (string name in Assembly.GetExecutingAssembly().GetManifestResourceNames())
                 if (name.StartsWith("License."))
